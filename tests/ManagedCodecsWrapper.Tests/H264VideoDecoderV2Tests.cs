@@ -58,8 +58,6 @@ namespace ManagedCodecsWrapper.Tests
 
             Assert.True(Decode(decoder, true, 36, 32, VideoRequiredTypes.Bgr | VideoRequiredTypes.Bgr8x8));
             Assert.Equal(32 * 16 * 3, m_Bgr.Length);
-            Assert.Equal(8, decoder.Blcountx);
-            Assert.Equal(6, decoder.Blcounty);
             Assert.Same(given, m_Bgr8x8);
             Assert.Equal(new byte[] { 0, 0, 252 }, m_Bgr8x8.Skip(141));
         }

@@ -6,9 +6,7 @@ namespace ManagedCodecsWrapper.FFmpegWrapper
     unsafe public partial class H264VideoDecoderV2
     {
         /// <summary>
-        /// Decodes buffer[offset .. offset+length) in software. Until the first key frame other
-        /// frames are refused; true when a picture came out, whose BGR outputs are filled as
-        /// videoRequiredType asks.
+        /// Decodes buffer[offset .. offset+length); before the first key frame others are refused.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
         public virtual bool DecodeBuffer([MarshalAs(UnmanagedType.U1)] bool isKeyFrame, byte[] buffer, int offset, int length, ref VideoRequiredTypes videoRequiredType, ref byte[] BgrByRef, ref byte[] Bgr8x8ByRef)
@@ -28,7 +26,6 @@ namespace ManagedCodecsWrapper.FFmpegWrapper
             }
             m_width = m_pDecoder->Width;
             m_height = m_pDecoder->Height;
-            // blocks are 8x8 pixels, macroblocks 16x16
             m_blcountx = m_width / 8;
             m_blcounty = m_height / 8;
             m_BlocksPerFrame = m_blcountx * m_blcounty;
@@ -39,7 +36,6 @@ namespace ManagedCodecsWrapper.FFmpegWrapper
             }
             if ((videoRequiredType & VideoRequiredTypes.Bgr8x8) != 0)
             {
-                // SWS_AREA makes each pixel the mean of its 8x8 block
                 m_pDecoder->ConvertToBgr(m_blcountx, m_blcounty, ref Bgr8x8ByRef);
             }
             return true;

@@ -26,8 +26,7 @@ namespace ManagedCodecsWrapper.FFmpegWrapper
     }
 
     /// <summary>
-    /// Software H.264 decoder in native memory: FFmpeg's context, frame and packet, and the
-    /// scaler that turns a picture into packed BGR24.
+    /// Software H.264 decoder in native memory: FFmpeg's context, frame, packet and scaler.
     /// </summary>
     internal unsafe struct VideoDecoderSoftware
     {
@@ -77,8 +76,8 @@ namespace ManagedCodecsWrapper.FFmpegWrapper
         }
 
         /// <summary>
-        /// Scales the picture to width x height BGR24 (SWS_AREA) in target, reused when its
-        /// length fits.
+        /// Scales the picture to width x height BGR24 in target, reused when its length fits;
+        /// SWS_AREA makes a pixel the mean of the pixels it covers.
         /// </summary>
         public void ConvertToBgr(int width, int height, ref byte[] target)
         {
