@@ -9,7 +9,7 @@ using System.Collections.Generic;
 
 using System.Threading;
 
-namespace b
+namespace ManagedCodecsWrapper
 {
     /// <summary>
     /// Singleton stack of cleanup handlers run when the domain unloads or the process exits.
