@@ -44,7 +44,6 @@ namespace ManagedCodecsWrapper
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(@lock, ref taken);
                 // The handler is prepared now so it can run at unload without needing JIT
                 // compilation.
@@ -68,7 +67,6 @@ namespace ManagedCodecsWrapper
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(@lock, ref taken);
 
                 // A Stack enumerates newest first, so handlers run in the reverse of their
