@@ -92,12 +92,10 @@ namespace ManagedCodecsWrapper.FFmpegWrapper
         /// </summary>
         private uint GetRenderTargetWidth()
         {
-            DecodingSubscriberParams dp = m_DecodingParametrs;
             // PostDecodingParameters is null when no scaling is requested.
-            if (dp.PostDecodingParameters != null)
+            if (m_DecodingParametrs.PostDecodingParameters != null)
             {
-                int s = dp.PostDecodingParameters.ScaledWidth;
-                return (uint)s;
+                return (uint)m_DecodingParametrs.PostDecodingParameters.ScaledWidth;
             }
             else
             {
@@ -111,11 +109,9 @@ namespace ManagedCodecsWrapper.FFmpegWrapper
         /// </summary>
         private uint GetRenderTargetHeight()
         {
-            DecodingSubscriberParams dp = m_DecodingParametrs;
-            if (dp.PostDecodingParameters != null)
+            if (m_DecodingParametrs.PostDecodingParameters != null)
             {
-                int s = dp.PostDecodingParameters.ScaledHeight;
-                return (uint)s;
+                return (uint)m_DecodingParametrs.PostDecodingParameters.ScaledHeight;
             }
             else
             {
