@@ -32,11 +32,11 @@ namespace ManagedCodecsWrapper.FFmpegWrapper
             m_MacroblocksPerFrame = (m_width / 16) * (m_height / 16);
             if ((videoRequiredType & VideoRequiredTypes.Bgr) != 0)
             {
-                m_pDecoder->ConvertToBgr((int)GetRenderTargetWidth(), (int)GetRenderTargetHeight(), ref BgrByRef);
+                m_pDecoder->ConvertToBgr(false, (int)GetRenderTargetWidth(), (int)GetRenderTargetHeight(), ref BgrByRef);
             }
             if ((videoRequiredType & VideoRequiredTypes.Bgr8x8) != 0)
             {
-                m_pDecoder->ConvertToBgr(m_blcountx, m_blcounty, ref Bgr8x8ByRef);
+                m_pDecoder->ConvertToBgr(true, m_blcountx, m_blcounty, ref Bgr8x8ByRef);
             }
             return true;
         }

@@ -33,7 +33,7 @@ namespace ManagedCodecsWrapper.FFmpegWrapper
         private IntPtr m_pContext;
         private AVFrame* m_pFrame;
         private AVPacket* m_pPacket;
-        private IntPtr m_pScaler;
+        private IntPtr m_pScaler, m_pBlockScaler;
 
         public int Width { get { return m_pFrame->width; } }
         public int Height { get { return m_pFrame->height; } }
@@ -49,7 +49,7 @@ namespace ManagedCodecsWrapper.FFmpegWrapper
             avcodec_open2(p->m_pContext, codec, IntPtr.Zero);
             p->m_pFrame = av_frame_alloc();
             p->m_pPacket = av_packet_alloc();
-            p->m_pScaler = IntPtr.Zero;
+            p->m_pScaler = p->m_pBlockScaler = IntPtr.Zero;
             if (initData != null)
             {
                 p->Decode(initData, 0, initData.Length);
@@ -77,29 +77,32 @@ namespace ManagedCodecsWrapper.FFmpegWrapper
 
         /// <summary>
         /// Scales the picture to width x height BGR24 in target, reused when its length fits;
-        /// SWS_AREA makes a pixel the mean of the pixels it covers.
+        /// SWS_AREA makes a pixel the mean of the pixels it covers. The 8x8 picture keeps its own
+        /// scaler, so neither is rebuilt each picture.
         /// </summary>
-        public void ConvertToBgr(int width, int height, ref byte[] target)
+        public void ConvertToBgr([MarshalAs(UnmanagedType.U1)] bool blocks, int width, int height, ref byte[] target)
         {
+            ref IntPtr scaler = ref blocks ? ref m_pBlockScaler : ref m_pScaler;
             if (target == null || target.Length != width * height * 3)
             {
                 target = new byte[width * height * 3];
             }
             // AV_PIX_FMT_BGR24 = 3, SWS_AREA = 0x20
-            m_pScaler = sws_getCachedContext(m_pScaler, m_pFrame->width, m_pFrame->height, m_pFrame->format, width, height, 3, 0x20, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+            scaler = sws_getCachedContext(scaler, m_pFrame->width, m_pFrame->height, m_pFrame->format, width, height, 3, 0x20, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
             byte** dst = stackalloc byte*[4];
             int* dstStride = stackalloc int[4];
             dstStride[0] = width * 3;
             fixed (byte* pTarget = target)
             {
                 dst[0] = pTarget;
-                sws_scale(m_pScaler, (byte**)m_pFrame->data, m_pFrame->linesize, 0, m_pFrame->height, dst, dstStride);
+                sws_scale(scaler, (byte**)m_pFrame->data, m_pFrame->linesize, 0, m_pFrame->height, dst, dstStride);
             }
         }
 
         public static void Free(VideoDecoderSoftware* p)
         {
             sws_freeContext(p->m_pScaler);
+            sws_freeContext(p->m_pBlockScaler);
             av_packet_free(&p->m_pPacket);
             av_frame_free(&p->m_pFrame);
             avcodec_free_context(&p->m_pContext);
